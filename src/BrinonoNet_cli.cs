@@ -15,7 +15,7 @@ namespace TCPAsm {
         private unsafe statCpp* stat_ins;
         private unsafe statTCPROW* stat_row;
         private statTCPROW_NET[] stat_row_net;
-        public statNET() {}
+        public unsafe statNET() {stat_ins = (statCpp*)Module1.@new(1u);}
         ~statNET() {
             Dispose(false);
         }
