@@ -23,6 +23,7 @@ namespace TCPAsm {
         private unsafe void Release() {
             stat_row_net = null;
             Module1.delete((void*)stat_ins, 1u);
+            stat_ins = null;
             // Keeps the object reachable until the native call returns, so the finalizer cannot
             // delete stat_ins while it is still in use.
             System.GC.KeepAlive((object)this);

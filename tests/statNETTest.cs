@@ -45,6 +45,7 @@ public class statNETTest {
     [Fact]
     public void dispose_and_finalizer_free_native_state() {
         net.Dispose();
+        net.Dispose();
         new statNET();
         System.GC.Collect();
         System.GC.WaitForPendingFinalizers();
