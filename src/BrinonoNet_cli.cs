@@ -68,10 +68,9 @@ namespace TCPAsm {
             System.GC.KeepAlive((object)this);
             return stat_row_net;
         }
-        [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0) {
+        protected virtual void Dispose(bool disposing) {
             // Both branches reach Release, because Destroy only forwards to it.
-            if (A_0) Destroy();
+            if (disposing) Destroy();
             else
                 Release();
         }
