@@ -29,17 +29,17 @@ namespace TCPAsm {
             System.GC.KeepAlive((object)this);
         }
         public unsafe ulong getProcessId(string ProcessName) {
-            ulong processId = Module1.me(stat_ins, Module1.str2wchr(ProcessName));
+            ulong processId = Module1.getProcessId(stat_ins, Module1.str2wchr(ProcessName));
             System.GC.KeepAlive((object)this);
             return processId;
         }
         public unsafe ulong getnetPort_gx2(string ProcessName) {
-            ulong port = Module1.mf(stat_ins, Module1.str2wchr(ProcessName));
+            ulong port = Module1.getnetPort(stat_ins, Module1.str2wchr(ProcessName));
             System.GC.KeepAlive((object)this);
             return port;
         }
         public unsafe statTCPROW_NET[] getstat_tcp() {
-            stat_row = Module1.md(stat_ins);
+            stat_row = Module1.getTcpTable(stat_ins);
             // The record count is read from offset 32 of the first 36-byte record, the same slot
             // that fills each row's size field.
             uint count = (uint)(*(int*)((nint)stat_row + 32));
@@ -64,7 +64,7 @@ namespace TCPAsm {
             }
             // All strings are copied into managed objects above, so the native buffer can be
             // released here. Keep this call after the loop.
-            Module1.mg((void*)stat_row);
+            Module1.freeTcpTable((void*)stat_row);
             System.GC.KeepAlive((object)this);
             return stat_row_net;
         }

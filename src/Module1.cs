@@ -11,7 +11,7 @@ namespace TCPAsm {
         public int LocalAddr, RemoteAddr, ProcessName, Statestr, LocalPort, RemotePort, PID, Statenum, size;
     }
     // The module's native functions, read from Linux's /proc. A row's text slots are 4 bytes wide,
-    // so they hold indexes into strs, the native strings that md made and mg frees.
+    // so they hold indexes into strs, the native strings that getTcpTable made and freeTcpTable frees.
     internal static unsafe class Module1 {
         private static readonly List<nint> strs = new();
         private static readonly string[] states = {"", "ESTABLISHED", "SYN_SENT", "SYN_RECV", "FIN_WAIT1", "FIN_WAIT2",
@@ -38,7 +38,7 @@ namespace TCPAsm {
             strs.Add(uni ? Marshal.StringToHGlobalUni(s) : Marshal.StringToHGlobalAnsi(s));
             return strs.Count - 1;
         }
-        public static statTCPROW* md(statCpp* ins) {
+        public static statTCPROW* getTcpTable(statCpp* ins) {
             // "socket:[inode]" to the PID and name of the process that holds it.
             Dictionary<string, (int, string)> owners = new();
             foreach (Process p in Process.GetProcesses()) {
@@ -64,25 +64,25 @@ namespace TCPAsm {
             }
             return rows;
         }
-        public static void mg(void* rows) {
+        public static void freeTcpTable(void* rows) {
             foreach (nint p in strs) Marshal.FreeHGlobal(p);
             strs.Clear();
             NativeMemory.Free(rows);
         }
-        public static ulong me(statCpp* ins, char* ProcessName) {
+        public static ulong getProcessId(statCpp* ins, char* ProcessName) {
             string name = new string(ProcessName);
             Marshal.FreeHGlobal((nint)ProcessName);
             Process[] found = Process.GetProcessesByName(name);
             return found.Length == 0 ? 0ul : (ulong)found[0].Id;
         }
-        public static ulong mf(statCpp* ins, char* ProcessName) {
-            ulong id = me(ins, ProcessName);
+        public static ulong getnetPort(statCpp* ins, char* ProcessName) {
+            ulong id = getProcessId(ins, ProcessName);
             if (id == 0) return 0;
-            statTCPROW* rows = md(ins);
+            statTCPROW* rows = getTcpTable(ins);
             int i = 0;
             while (i < rows->size && rows[i].PID != (int)id) i++;
             ulong port = i < rows->size ? (ulong)rows[i].LocalPort : 0;
-            mg(rows);
+            freeTcpTable(rows);
             return port;
         }
     }
